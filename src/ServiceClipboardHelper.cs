@@ -41,7 +41,8 @@ internal static class ServiceClipboardHelper
                 if (input.Length > 1024 * 1024) return 2;
             }
             var json = new JavaScriptSerializer();
-            var request = json.Deserialize<Request>(input.ToString());
+            Request request;
+            try { request = json.Deserialize<Request>(input.ToString()); } catch { return 2; }
             if (request == null) return 2;
             if (request.operation == "copy-origin")
             {

@@ -39,7 +39,8 @@ error_paths() {
     for request in '{"operation":"delete","paths":["'"$dir/file"'"]}' '' '{"operation":"write-files"}' \
         '{"operation":"write-files","paths":[]}' '{"operation":"write-files","paths":["file"]}' \
         '{"operation":"write-files","paths":["'"$dir/missing"'"]}' '{"operation":"write-files","paths":['"${many%,}"']}' \
-        '{"operation":"write-image","paths":["'"$dir/pixel.png"'","'"$dir/pixel.png"'"]}'; do
+        '{"operation":"write-image","paths":["'"$dir/pixel.png"'","'"$dir/pixel.png"'"]}' \
+        'not json' '{"operation":"write-files","paths":5}' '[1,2]'; do
         expect 2 "$request" || ok=1
     done
     # A request that would be valid but for its size: padded past 1 MiB.
