@@ -90,7 +90,7 @@ internal static class ServiceClipboardHelper
                         data.SetData("Kadesh.ReceivedClipboard.v1", false, new MemoryStream(Encoding.ASCII.GetBytes("kadesh-remote-v1")));
                         // The four little-endian bytes give drop effect 1, which marks the files
                         // as copied rather than moved.
-                        data.SetData("Preferred DropEffect", new byte[] { 1, 0, 0, 0 });
+                        data.SetData("Preferred DropEffect", new MemoryStream(new byte[] { 1, 0, 0, 0 }));
                         if (image != null) data.SetImage(image);
                         // Passing true keeps the data on the clipboard after this process exits.
                         Clipboard.SetDataObject(data, true);
